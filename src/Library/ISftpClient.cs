@@ -36,7 +36,4 @@ namespace PriraTor.Connectors.Sftp.Library
 
         SftpClientResult<List<string>> DownloadFiles(string remote_folder_path, string download_matching_wildcards, string delete_matching_wildcards, string output_directory, bool delete_server_file, int file_count_limit);
     }
-
-    public delegate void SFTPClientLogger(LogLevel log_level, string message, params object[] args);
-    public delegate void SFTPClientExceptionLogger(LogLevel log_level, Exception ex, bool log_inner_exceptions = false);
 }

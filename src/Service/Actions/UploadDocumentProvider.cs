@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using PriraTor.Connectors.Sdk.Service;
+using PriraTor.Connectors.Sdk.Service.Actions;
 using PriraTor.Connectors.Sdk.Service.Actions.Upload;
 using PriraTor.Connectors.Sftp.Library;
 using System.Linq;

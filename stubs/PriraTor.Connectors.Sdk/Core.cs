@@ -1,0 +1,61 @@
+/*
+ * Stand-in for the host application's SDK: the pieces that the Client and the Service SDK share.
+ */
+using System;
+
+namespace PriraTor.Connectors.Sdk.Core
+{
+    public enum LogLevel
+    {
+        Error = 2,
+        Warning = 4,
+        Info = 8,
+        Verbose = 16,
+        Debug = 32,
+        Trace = 64,
+
+        _2 = Error,
+        _4 = Warning,
+        _8 = Info
+    }
+
+    [Flags]
+    public enum DocumentReferenceTypes
+    {
+        None = 0,
+        IsInitialPath = 1
+    }
+
+    public interface ILogger
+    {
+        void LogDebugMessage(LogLevel log_level, string message, params object[] args);
+
+        void LogException(LogLevel log_level, Exception ex, bool log_inner_exceptions = false);
+    }
+
+    public interface IContextBase : ILogger
+    {
+    }
+
+    public interface IDocumentReferenceCollection
+    {
+        void Add(string id, string name, string value, string display_value, string path, DocumentReferenceTypes reference_type);
+    }
+}
+
+namespace PriraTor.Connectors.Sdk.Extensions
+{
+    using System.Collections.Generic;
+    using System.Linq;
+
+    public static class EnumerableExtensions
+    {
+        /// <summary>
+        /// The items that are not null; nothing for a null sequence.
+        /// </summary>
+        public static IEnumerable<T> NonNull<T>(this IEnumerable<T> items) where T : class
+        {
+            return (items ?? Enumerable.Empty<T>()).Where(x => x != null);
+        }
+    }
+}
