@@ -28,6 +28,7 @@ Port $port
 HostKey $dir/host_key
 PidFile $dir/sshd.pid
 AuthorizedKeysFile $dir/authorized_keys
+AllowUsers $(id -un)
 Subsystem sftp internal-sftp
 UsePAM no
 StrictModes no

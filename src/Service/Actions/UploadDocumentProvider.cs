@@ -23,7 +23,7 @@ namespace PriraTor.Connectors.Sftp.Service.Actions
 
         public bool SettingDefinitions(IContext context, ISettings upload_settings)
         {
-            return true;
+            return Settings.SettingDefinitions(context, upload_settings);
         }
 
         public async Task<ActionResult> GetBuiltinUploadFieldsAsync(IContext context, ISettings connection_settings,
