@@ -41,17 +41,11 @@ namespace PriraTor.Connectors.Sdk.Client
     }
 
     [AttributeUsage(AttributeTargets.Class)]
-    public class ActionDescriptorAttribute : Attribute
+    public class ActionDescriptorAttribute : ActionDescriptorBaseAttribute
     {
-        public ActionDescriptorAttribute(string id, string name)
+        public ActionDescriptorAttribute(string id, string name) : base(id, name)
         {
-            Id = id;
-            Name = name;
         }
-
-        public string Id { get; }
-        public string Name { get; }
-        public string Description { get; set; }
     }
 
     public interface IContext : IContextBase

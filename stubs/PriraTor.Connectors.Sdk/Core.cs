@@ -33,6 +33,22 @@ namespace PriraTor.Connectors.Sdk.Core
         void LogException(LogLevel log_level, Exception ex, bool log_inner_exceptions = false);
     }
 
+    /// <summary>
+    /// What the Client's and the Service's ActionDescriptor share: the action's id and name.
+    /// </summary>
+    public abstract class ActionDescriptorBaseAttribute : Attribute
+    {
+        protected ActionDescriptorBaseAttribute(string id, string name)
+        {
+            Id = id;
+            Name = name;
+        }
+
+        public string Id { get; }
+        public string Name { get; }
+        public string Description { get; set; }
+    }
+
     public interface IContextBase : ILogger
     {
     }

@@ -42,7 +42,6 @@ namespace PriraTor.Connectors.Sdk.Host
         public string Name { get; }
         public string Description { get; }
         public string CheckedValue { get; }
-        public IEnumerable<string> Options { get; set; }
         public bool Visible { get; set; } = true;
         public string Value { get; set; }
 
@@ -94,7 +93,7 @@ namespace PriraTor.Connectors.Sdk.Host
             => AddCheckBoxSetting(id, name, description, checked_value, unchecked_value, default_checked, "", "");
 
         public void AddListSetting(string id, string name, string description, ClientSdk.ConnectorEditModes edit_mode, string default_value, IEnumerable<string> options, string category = "", string tooltip = "")
-            => Add(new Setting(id, name, description, default_value) { Options = options.ToList() });
+            => Add(new Setting(id, name, description, default_value));
 
         public void AddListSetting(string id, string name, string description, string default_value, IEnumerable<string> options)
             => AddListSetting(id, name, description, ClientSdk.ConnectorEditModes.ReadOnly, default_value, options);
@@ -200,13 +199,9 @@ namespace PriraTor.Connectors.Sdk.Host
     {
         private readonly Dictionary<string, Func<object>> _providers = new Dictionary<string, Func<object>>();
 
-        public IEnumerable<string> Ids => _providers.Keys;
-
         public void RegsiterType<TAction, TProvider>(Func<TProvider> create) where TProvider : TAction
         {
-            var attribute = typeof(TProvider).GetCustomAttributes(true);
-            var id = attribute.OfType<ClientSdk.ActionDescriptorAttribute>().Select(x => x.Id)
-                .Concat(attribute.OfType<ServiceSdk.ActionDescriptorAttribute>().Select(x => x.Id)).First();
+            var id = typeof(TProvider).GetCustomAttribute<ActionDescriptorBaseAttribute>().Id;
             _providers[id] = () => create();
         }
 
@@ -238,7 +233,6 @@ namespace PriraTor.Connectors.Sdk.Host
     {
         public string Name { get; set; }
         public string Value { get; set; }
-        public bool CanBrowse { get; set; }
     }
 
     /// <summary>
@@ -260,7 +254,7 @@ namespace PriraTor.Connectors.Sdk.Host
 
         public void AddField(string name, string default_value, bool is_static, string[] field_types, string field_type, int min_length, int max_length, ClientSdk.Actions.Upload.ValueRequiredTypes value_required, bool can_browse)
         {
-            Fields[name] = new Field { Name = name, Value = default_value, CanBrowse = can_browse };
+            Fields[name] = new Field { Name = name, Value = default_value };
         }
 
         public void AddField(string name, string default_value, bool is_static, string[] field_types, string field_type)
