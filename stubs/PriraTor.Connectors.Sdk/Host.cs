@@ -253,9 +253,7 @@ namespace PriraTor.Connectors.Sdk.Host
         public bool AllowArbitraryFieldNameEntry { get; set; }
 
         public void AddField(string name, string default_value, bool is_static, string[] field_types, string field_type, int min_length, int max_length, ClientSdk.Actions.Upload.ValueRequiredTypes value_required, bool can_browse)
-        {
-            Fields[name] = new Field { Name = name, Value = default_value };
-        }
+            => AddField(name, default_value, is_static, field_types, field_type);
 
         public void AddField(string name, string default_value, bool is_static, string[] field_types, string field_type)
         {
