@@ -123,6 +123,7 @@ namespace PriraTor.Connectors.Sftp.Tests
 
             Assert.Equal(ActionResult.Success, result);
             Assert.Equal(new[] { "page.tif" }, SftpServer.Names(output));
+            Assert.True(hosted.Logged("Disconnecting SFTP session"));
         }
 
         [Theory]
@@ -145,6 +146,23 @@ namespace PriraTor.Connectors.Sftp.Tests
             Assert.Equal(ActionResult.Success, result);
             Assert.Equal(uploaded.Split('|'), SftpServer.Names(folder));
             Assert.True(hosted.Context.ProgressItems.Single().IsComplete);
+        }
+
+        [Fact]
+        public void UploadDocument_fails_when_the_document_upload_fails_and_does_not_store_its_index_file()
+        {
+            var local = _server.NewFolder();
+            var folder = _server.NewFolder();
+            var hosted = HostedAction.Client(_server, "UploadDocument");
+            var upload = hosted.As<IUploadDocument>();
+            upload.GetBuiltinUploadFields(hosted.Context, hosted.Connection, hosted.Settings, hosted.Fields);
+            hosted.Fields.Fields["Folder"].Value = folder;
+
+            var result = upload.UploadDocument(hosted.Context, hosted.Connection, hosted.Settings, hosted.Fields,
+                Path.Combine(local, "missing.pdf"), SftpServer.AddFile(local, "doc.xml"), hosted.References, null);
+
+            Assert.Equal(ActionResult.Failed, result);
+            Assert.Empty(SftpServer.Names(folder));
         }
 
         [Theory]

@@ -43,13 +43,14 @@ namespace PriraTor.Connectors.Sftp.Client
 
         public ActionResult OutputDocument(IContext context, ISettings connection_settings, ISettings output_settings, string document_path, PriraTor.Connectors.Sdk.Core.IDocumentReferenceCollection document_references,IDocumentInfo document_info)
         {
+            ISftpClient client = null;
             try
             {
                 Settings settings = new Settings(output_settings);
 
                 // A client that can't be created gives Error. A failed upload gives only Warning,
                 // and its details go to the client's own log.
-                if (!_connector.CreateClient(context, connection_settings, out ISftpClient client))
+                if (!_connector.CreateClient(context, connection_settings, out client))
                 {
                     return ActionResult.Error;
                 }
@@ -61,6 +62,10 @@ namespace PriraTor.Connectors.Sftp.Client
                 context.LogException(LogLevel.Error, ex);
                 context.LogUserErrorMessage($"OutputDocument Ex: {ex.Message}");
                 return ActionResult.Error;
+            }
+            finally
+            {
+                client?.Dispose();
             }
         }
         #endregion
@@ -74,11 +79,12 @@ namespace PriraTor.Connectors.Sftp.Client
         /// </summary>
         protected void OnBrowseSetting(object sender, SettingBrowsingEventArgs e)
         {
+            ISftpClient client = null;
             try
             {
                 Settings settings = new Settings(e.ActionSettings);
 
-                if (!_connector.CreateClient(e.Context, e.ConnectionSettings, out ISftpClient client))
+                if (!_connector.CreateClient(e.Context, e.ConnectionSettings, out client))
                 {
                     e.Cancel = true;
                     return;
@@ -111,6 +117,10 @@ namespace PriraTor.Connectors.Sftp.Client
             {
                 e.Context.LogException(LogLevel.Error, ex);
                 e.Context.LogUserErrorMessage($"OnBrowseSetting Ex: {ex.Message}");
+            }
+            finally
+            {
+                client?.Dispose();
             }
 
             e.Cancel = true;

@@ -30,11 +30,12 @@ namespace PriraTor.Connectors.Sftp.Client.Actions
         public ActionResult ImportDocument(IContext context, ISettings connection_settings, ISettings import_document_settings, IEnumerable<string> files_to_import, IEnumerable<string> files_to_delete, string target_folder, out string returned_document_path, IDocumentReferenceCollection document_references)
         {
             returned_document_path = null;
+            ISftpClient client = null;
             try
             {
                 var settings = new Settings(import_document_settings);
 
-                if (!_connector.CreateClient(context, connection_settings, out var client))
+                if (!_connector.CreateClient(context, connection_settings, out client))
                 {
                     return ActionResult.Failure;
                 }
@@ -90,15 +91,20 @@ namespace PriraTor.Connectors.Sftp.Client.Actions
                 context.LogUserErrorMessage("ImportDocument Ex: " + ex.Message);
                 return ActionResult.Failure;
             }
+            finally
+            {
+                client?.Dispose();
+            }
         }
 
         protected void OnBrowseSetting(object sender, SettingBrowsingEventArgs e)
         {
+            ISftpClient client = null;
             try
             {
                 var settings = new Settings(e.ActionSettings);
 
-                if (!_connector.CreateClient(e.Context, e.ConnectionSettings, out var client))
+                if (!_connector.CreateClient(e.Context, e.ConnectionSettings, out client))
                 {
                     e.Cancel = true;
                     return;
@@ -124,6 +130,10 @@ namespace PriraTor.Connectors.Sftp.Client.Actions
             {
                 e.Context.LogException(LogLevel.Error, ex);
                 e.Context.LogUserErrorMessage("OnBrowseSetting Ex: " + ex.Message);
+            }
+            finally
+            {
+                client?.Dispose();
             }
             e.Cancel = true;
         }

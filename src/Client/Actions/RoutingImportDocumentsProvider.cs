@@ -8,6 +8,7 @@ using PriraTor.Connectors.Sdk.Common;
 using PriraTor.Connectors.Sdk.Core;
 using PriraTor.Connectors.Sdk.Extensions;
 
+using PriraTor.Connectors.Sftp.Library;
 using PriraTor.Connectors.Sftp.UI.Forms;
 
 namespace PriraTor.Connectors.Sftp.Client.Actions
@@ -37,11 +38,12 @@ namespace PriraTor.Connectors.Sftp.Client.Actions
         // Called when the user clicks the "Browse..." button for a setting
         private void OnBrowseSetting(object sender, SettingBrowsingEventArgs e)
         {
+            ISftpClient client = null;
             try
             {
                 var settings = new Settings(e.ActionSettings);
 
-                if (!_connector.CreateClient(e.Context, e.ConnectionSettings, out var client))
+                if (!_connector.CreateClient(e.Context, e.ConnectionSettings, out client))
                 {
                     e.Cancel = true;
                     return;
@@ -68,6 +70,10 @@ namespace PriraTor.Connectors.Sftp.Client.Actions
                 e.Context.LogException(LogLevel.Error, ex);
                 e.Context.LogUserErrorMessage("OnBrowseSetting Ex: " + ex.Message);
             }
+            finally
+            {
+                client?.Dispose();
+            }
 
             e.Cancel = true;
         }
@@ -77,12 +83,13 @@ namespace PriraTor.Connectors.Sftp.Client.Actions
         {
             returned_document_path = "";
 
+            ISftpClient client = null;
             try
             {
                 var settings = new Settings(import_documents_settings);
 
                 // Create a client for accessing the Sftp file system
-                if (!_connector.CreateClient(context, connection_settings, out var client))
+                if (!_connector.CreateClient(context, connection_settings, out client))
                 {
                     return ActionResult.Failed;
                 }
@@ -106,6 +113,10 @@ namespace PriraTor.Connectors.Sftp.Client.Actions
                 context.LogUserErrorMessage("ImportDocuments Ex: " + ex.Message);
 
                 return ActionResult.Failed;
+            }
+            finally
+            {
+                client?.Dispose();
             }
         }
 

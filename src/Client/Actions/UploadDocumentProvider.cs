@@ -37,11 +37,12 @@ namespace PriraTor.Connectors.Sftp.Client.Actions
         // Called when the user clicks the "Browse..." button for a specific upload field (literal fields only)
         public ActionResult BrowseStaticFieldValue(IContext context, ISettings connection_settings, ISettings upload_settings, IFieldSet current_field_set, string field_name, ref string field_value)
         {
+            ISftpClient client = null;
             try
             {
                 var settings = new Settings(upload_settings, current_field_set);
 
-                if (!_connector.CreateClient(context, connection_settings, out var client))
+                if (!_connector.CreateClient(context, connection_settings, out client))
                 {
                     return ActionResult.Failed;
                 }
@@ -70,14 +71,19 @@ namespace PriraTor.Connectors.Sftp.Client.Actions
 
                 return ActionResult.Failed;
             }
+            finally
+            {
+                client?.Dispose();
+            }
         }
 
         // Uploads a document to the folder specified in the upload fields
         public ActionResult UploadDocument(IContext context, ISettings connection_settings, ISettings upload_settings, IFieldSet upload_field_set, string document_path, string index_file_path, IDocumentReferenceCollection document_references, IDocumentInfo document_info)
         {
+            ISftpClient client = null;
             try
             {
-                if (!_connector.CreateClient(context, connection_settings, out var client))
+                if (!_connector.CreateClient(context, connection_settings, out client))
                 {
                     return ActionResult.Failed;
                 }
@@ -110,7 +116,7 @@ namespace PriraTor.Connectors.Sftp.Client.Actions
                         result = client.UploadFile(document_path, settings.Folder);
                     }
 
-                    if (store_index_file)
+                    if (store_index_file && (result?.Success ?? true))
                     {
                         progress_item.StatusMessage = "Uploading index file to SFTP server";
 
@@ -154,6 +160,10 @@ namespace PriraTor.Connectors.Sftp.Client.Actions
                 context.LogUserErrorMessage("UploadDocument Ex: " + ex.Message);
 
                 return ActionResult.Failed;
+            }
+            finally
+            {
+                client?.Dispose();
             }
         }
 
