@@ -81,8 +81,24 @@ namespace PriraTor.Connectors.Sftp.Tests
 
             var result = _client.DownloadFile(Path.Combine(remote, "new.pdf"), _server.NewFolder(), true);
 
+            // A file changed while it is downloaded is kept on the server, and its local copy removed.
+            var changing = SftpServer.AddFile(remote, "changing.pdf");
+            var local = _server.NewFolder();
+            var client = new SftpClient((level, message, args) =>
+            {
+                if (message.StartsWith("Deleting FTP file - "))
+                {
+                    File.SetLastWriteTime(changing, System.DateTime.Now);
+                }
+            });
+            client.Connect(_server.Parameters);
+            var changed = client.DownloadFile(changing, local, true);
+
             Assert.False(result.Success);
             Assert.True(File.Exists(Path.Combine(remote, "new.pdf")));
+            Assert.Equal((false, "Unable to delete FTP file " + changing), (changed.Success, changed.ErrorMessage));
+            Assert.True(File.Exists(changing));
+            Assert.Empty(SftpServer.Names(local));
         }
 
         [Fact]

@@ -361,6 +361,7 @@ namespace PriraTor.Connectors.Sftp.Library
                             // Ignore...
                         }
                     }
+                    _sync.Dispose();
                 }
             }
         }

@@ -427,7 +427,7 @@ namespace PriraTor.Connectors.Sftp.Library
                     // Get the size of file to be downloaded
                     long size = _sftp.GetFileSize(remote_file_path);
                     // size is used only for this log message.
-                    LogMessage(LogLevel.Trace, $"Downloading FTP file {remote_file_path} binrary data, size = {CommonFunctions.FormatFileSize((int)size)}");
+                    LogMessage(LogLevel.Trace, $"Downloading FTP file {remote_file_path} binrary data, size = {CommonFunctions.FormatFileSize(size)}");
 
                     // The local path comes first, then the remote path.
                     _sftp.DownloadFile(local_file_path, remote_file_path);
@@ -440,12 +440,12 @@ namespace PriraTor.Connectors.Sftp.Library
                         // local copy is removed, so a failed move leaves no local file behind.
                         if (!DeleteFile(remote_file_path))
                         {
-                            LogMessage(LogLevel.Error, $"Failed to deleting FTP file {remote_file_path}, Error = {_sftp.LastException.Message}");
+                            LogMessage(LogLevel.Error, $"Failed to deleting FTP file {remote_file_path}, Error = {_sftp.LastException?.Message}");
 
                             LogMessage(LogLevel.Trace, $"Removing local copy of file {local_file_path}");
                             FileSystemUtil.DeleteUntilGone(local_file_path, _logger);
 
-                            return SftpClientResult<string>.Error(_sftp.LastException.Message);
+                            return SftpClientResult<string>.Error(_sftp.LastException?.Message ?? $"Unable to delete FTP file {remote_file_path}");
                         }
                     }
 
