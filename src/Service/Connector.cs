@@ -11,6 +11,7 @@ namespace PriraTor.Connectors.Sftp.Service
     internal class Connector : IConnector, IDisposable
     {
         private ConnectionPool _connectionPool;
+        private readonly object _locker = new object();
         private bool _isDisposed;
 
         public string Id { get; } = "SFTP";
@@ -48,11 +49,14 @@ namespace PriraTor.Connectors.Sftp.Service
                 var connectionParams = settings.LoadConnectionParams();
 
                 // create connection pool
-                if (_connectionPool == null && !_isDisposed)
+                lock (_locker)
                 {
-                    context.LogDebugMessage(LogLevel._8, "Creating connection pool: MaxSize=50");
+                    if (_connectionPool == null && !_isDisposed)
+                    {
+                        context.LogDebugMessage(LogLevel._8, "Creating connection pool: MaxSize=50");
 
-                    _connectionPool = new ConnectionPool(50);
+                        _connectionPool = new ConnectionPool(50);
+                    }
                 }
 
                 // aquire a connection

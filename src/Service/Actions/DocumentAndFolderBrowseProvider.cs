@@ -183,7 +183,7 @@ namespace PriraTor.Connectors.Sftp.Service.Actions
                 {
                     { "Id", node.Path },
                     { "Name", node.Name },
-                    { "Size", CommonFunctions.FormatFileSize((int)node.Size) },
+                    { "Size", CommonFunctions.FormatFileSize(node.Size) },
                     { "Type", node.IsDirectory ? "Folder" : "Document" },
                 }
             };
