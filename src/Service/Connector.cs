@@ -53,7 +53,7 @@ namespace PriraTor.Connectors.Sftp.Service
                 {
                     if (_connectionPool == null && !_isDisposed)
                     {
-                        context.LogDebugMessage(LogLevel._8, "Creating connection pool: MaxSize=50");
+                        context.LogDebugMessage(LogLevel.Info, "Creating connection pool: MaxSize=50");
 
                         _connectionPool = new ConnectionPool(50);
                     }
@@ -64,19 +64,19 @@ namespace PriraTor.Connectors.Sftp.Service
 
                 if (connection.Instance.IsConnected)
                 {
-                    context.LogDebugMessage(LogLevel._8, "Connection successfull");
+                    context.LogDebugMessage(LogLevel.Info, "Connection successfull");
                     return new ActionResult(StatusCodes.Success);
                 }
                 else
                 {
-                    context.LogDebugMessage(LogLevel._8, "Connection unsuccessfull");
+                    context.LogDebugMessage(LogLevel.Info, "Connection unsuccessfull");
                     return new ActionResult(StatusCodes.Error, "Connection unsuccesfull");
                 }
             }
             catch (Exception ex)
             {
-                context.LogException(LogLevel._2, ex);
-                context.LogDebugMessage(LogLevel._2, "CreateConnection Ex: " + ex.Message);
+                context.LogException(LogLevel.Error, ex);
+                context.LogDebugMessage(LogLevel.Error, "CreateConnection Ex: " + ex.Message);
                 return new ActionResult(StatusCodes.Error, ex.Message);
             }
         }
@@ -93,7 +93,7 @@ namespace PriraTor.Connectors.Sftp.Service
             }
             else
             {
-                context.LogDebugMessage(LogLevel._4, "Interactive authorisation is not supported");
+                context.LogDebugMessage(LogLevel.Warning, "Interactive authorisation is not supported");
                 return new ActionResult(StatusCodes.Error, "Not supported");
             }
         }

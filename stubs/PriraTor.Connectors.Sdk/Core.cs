@@ -12,11 +12,7 @@ namespace PriraTor.Connectors.Sdk.Core
         Info = 8,
         Verbose = 16,
         Debug = 32,
-        Trace = 64,
-
-        _2 = Error,
-        _4 = Warning,
-        _8 = Info
+        Trace = 64
     }
 
     [Flags]

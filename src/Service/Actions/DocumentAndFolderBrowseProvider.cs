@@ -53,7 +53,7 @@ namespace PriraTor.Connectors.Sftp.Service.Actions
 
                 if (result.Status != StatusCodes.Success)
                 {
-                    context.LogDebugMessage(LogLevel._4, "Error logging on");
+                    context.LogDebugMessage(LogLevel.Warning, "Error logging on");
                     return new GetNodeResult(result.Status, new[] { "Error logging on" }.Concat(result.Errors));
                 }
 
@@ -78,7 +78,7 @@ namespace PriraTor.Connectors.Sftp.Service.Actions
             }
             catch (Exception ex)
             {
-                context.LogException(LogLevel._2, ex);
+                context.LogException(LogLevel.Error, ex);
                 return new GetNodeResult(StatusCodes.Error, ex.Message);
             }
             finally
@@ -100,7 +100,7 @@ namespace PriraTor.Connectors.Sftp.Service.Actions
 
                 if (result.Status != StatusCodes.Success)
                 {
-                    context.LogDebugMessage(LogLevel._4, "Error logging on");
+                    context.LogDebugMessage(LogLevel.Warning, "Error logging on");
                     return new GetChildrenResult(result.Status, new[] { "Error logging on" }.Concat(result.Errors));
                 }
 
@@ -149,7 +149,7 @@ namespace PriraTor.Connectors.Sftp.Service.Actions
             }
             catch (Exception ex)
             {
-                context.LogException(LogLevel._2, ex);
+                context.LogException(LogLevel.Error, ex);
                 return new GetChildrenResult(StatusCodes.Error, ex.Message);
             }
             finally

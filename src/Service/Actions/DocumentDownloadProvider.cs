@@ -40,14 +40,14 @@ namespace PriraTor.Connectors.Sftp.Service.Actions
 
                 if (result.Status != StatusCodes.Success)
                 {
-                    context.LogDebugMessage(LogLevel._4, "Error logging on");
+                    context.LogDebugMessage(LogLevel.Warning, "Error logging on");
                     return new GetContentStreamResult(result.Status, new[] { "Error logging on" }.Concat(result.Errors));
                 }
 
                 var client = connection.Instance;
                 var settings = new Settings(download_settings);
 
-                context.LogDebugMessage(LogLevel._8, $"Getting document by id '{node_id}'");
+                context.LogDebugMessage(LogLevel.Info, $"Getting document by id '{node_id}'");
 
                 FileStream contentStream = null;
 
@@ -62,8 +62,8 @@ namespace PriraTor.Connectors.Sftp.Service.Actions
 
                 var local_filename = Path.Combine(temp_file_path, filename);
 
-                context.LogDebugMessage(LogLevel._8, "Downloaded file from SFTP server: " + node_id);
-                context.LogDebugMessage(LogLevel._8, $"Opening file stream with DeleteOnClose option '{local_filename}'");
+                context.LogDebugMessage(LogLevel.Info, "Downloaded file from SFTP server: " + node_id);
+                context.LogDebugMessage(LogLevel.Info, $"Opening file stream with DeleteOnClose option '{local_filename}'");
 
                 contentStream = new FileStream(local_filename, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read, 4096, FileOptions.DeleteOnClose);
 
@@ -77,7 +77,7 @@ namespace PriraTor.Connectors.Sftp.Service.Actions
             }
             catch (Exception ex)
             {
-                context.LogException(LogLevel._2, ex);
+                context.LogException(LogLevel.Error, ex);
                 return new GetContentStreamResult(StatusCodes.Error, "GetContentStreamAsync Ex: " + ex.Message);
             }
             finally
