@@ -71,8 +71,8 @@ namespace PriraTor.Connectors.Sftp.Library
             {
                 _context = value;
 
-                _connection.LoggerCallback          = new SFTPClientLogger(value.LogDebugMessage);
-                _connection.ExceptionLoggerCallback  = new SFTPClientExceptionLogger(value.LogException);
+                _connection.LoggerCallback          = value.LogDebugMessage;
+                _connection.ExceptionLoggerCallback  = value.LogException;
             }
         }
                 

@@ -594,12 +594,12 @@ namespace PriraTor.Connectors.Sftp.Library
                         if (FileSystemUtil.FilenameMatchesWildcard(clean, download_matching_wildcards, true))
                         {
                             LogMessage(LogLevel.Debug, $"Adding FTP file {filename} to download filenames");
-                            files_to_download.Add($"{filename}");
+                            files_to_download.Add(filename);
                         }
                         else if (FileSystemUtil.FilenameMatchesWildcard(clean, delete_matching_wildcards, true))
                         {
                             LogMessage(LogLevel.Debug, $"Adding FTP file {filename} to delete filenames");
-                            files_to_delete.Add($"{filename}");
+                            files_to_delete.Add(filename);
                         }
                         else
                         {

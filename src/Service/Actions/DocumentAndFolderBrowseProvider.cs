@@ -57,15 +57,11 @@ namespace PriraTor.Connectors.Sftp.Service.Actions
                     return new GetNodeResult(result.Status, new[] { "Error logging on" }.Concat(result.Errors));
                 }
 
-                var client = connection.Instance;
-
                 node_id = node_id ?? "/";
-
-                BrowseNode item = null;
 
                 var properties = new List<NodeProperty>();
 
-                item = new BrowseNode
+                var item = new BrowseNode
                 {
                     Id = node_id,
                     Name = GetFolderName(node_id),
@@ -172,7 +168,7 @@ namespace PriraTor.Connectors.Sftp.Service.Actions
 
         private BrowseNode MakeBrowseNode(FtpNode node, bool can_select = false)
         {
-            var result = new BrowseNode
+            return new BrowseNode
             {
                 Id = node.Path,
                 Name = node.Name,
@@ -187,8 +183,6 @@ namespace PriraTor.Connectors.Sftp.Service.Actions
                     { "Type", node.IsDirectory ? "Folder" : "Document" },
                 }
             };
-
-            return result;
         }
 
         private static bool CanSelectNode(Settings settings, FtpNode node)

@@ -49,8 +49,6 @@ namespace PriraTor.Connectors.Sftp.Service.Actions
 
                 context.LogDebugMessage(LogLevel.Info, $"Getting document by id '{node_id}'");
 
-                FileStream contentStream = null;
-
                 var temp_file_path = Path.GetTempPath();
 
                 var download_result = client.DownloadFile(node_id, temp_file_path, settings.DeleteOnDownload);
@@ -65,7 +63,7 @@ namespace PriraTor.Connectors.Sftp.Service.Actions
                 context.LogDebugMessage(LogLevel.Info, "Downloaded file from SFTP server: " + node_id);
                 context.LogDebugMessage(LogLevel.Info, $"Opening file stream with DeleteOnClose option '{local_filename}'");
 
-                contentStream = new FileStream(local_filename, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read, 4096, FileOptions.DeleteOnClose);
+                var contentStream = new FileStream(local_filename, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read, 4096, FileOptions.DeleteOnClose);
 
                 return new GetContentStreamResult()
                 {

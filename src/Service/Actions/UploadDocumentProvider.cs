@@ -31,8 +31,7 @@ namespace PriraTor.Connectors.Sftp.Service.Actions
                                                                     ISettings upload_settings, IFieldSetDefinition upload_field_set,
                                                                     CancellationToken cancellation_token)
         {
-            var result = Settings.GetBuiltinUploadFields(context, connection_settings, upload_settings, upload_field_set);
-            return result;
+            return Settings.GetBuiltinUploadFields(context, connection_settings, upload_settings, upload_field_set);
         }
 
         public async Task<ActionResult> GetCustomUploadFieldsAsync(IContext context, ISettings connection_settings,
