@@ -83,14 +83,14 @@ namespace PriraTor.Connectors.Sftp.Client
             public string KeyFile { get; }
             public string Passphrase { get; }
 
-            public Settings(ISettings action_settings)
+            public Settings(ISettings connection_settings)
             {
-                Server = action_settings[SERVER].Value;
-                Port = action_settings[PORT].ValueAsInt32(22);
-                Username = action_settings[USERNAME].Value;
-                Password = action_settings[PASSWORD].Value;
-                KeyFile = action_settings[KEY_FILE].Value;
-                Passphrase = action_settings[PASSPHRASE].Value;
+                Server = connection_settings[SERVER].Value;
+                Port = connection_settings[PORT].ValueAsInt32(22);
+                Username = connection_settings[USERNAME].Value;
+                Password = connection_settings[PASSWORD].Value;
+                KeyFile = connection_settings[KEY_FILE].Value;
+                Passphrase = connection_settings[PASSPHRASE].Value;
             }
 
             public ConnectionParams LoadConnectionParams()

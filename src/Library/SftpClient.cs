@@ -539,7 +539,7 @@ namespace PriraTor.Connectors.Sftp.Library
 
         #endregion Public Methods
 
-        #region Private Members
+        #region Private Methods
 
         /// <summary>
         /// Get the filenames of the server files and divides into 2 groups, one for files to download and one to delete
@@ -658,7 +658,7 @@ namespace PriraTor.Connectors.Sftp.Library
             return result;
         }
 
-        #endregion Private Members
+        #endregion Private Methods
 
         #region IDisposable Support
 

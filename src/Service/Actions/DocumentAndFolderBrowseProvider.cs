@@ -109,11 +109,11 @@ namespace PriraTor.Connectors.Sftp.Service.Actions
 
                 SftpClientResult<List<FtpNode>> folder_result = null;
 
-                var browse_node = client.DirectoryExists(node_id);
+                var folder_exists = client.DirectoryExists(node_id);
 
-                if (browse_node.Success)
+                if (folder_exists.Success)
                 {
-                    if (browse_node.Value)
+                    if (folder_exists.Value)
                     {
                         // get the contents of the folder
                         folder_result = client.GetFolderChildren(node_id);
@@ -126,7 +126,7 @@ namespace PriraTor.Connectors.Sftp.Service.Actions
                 }
                 else
                 {
-                    return new GetChildrenResult(StatusCodes.Error, browse_node.ErrorMessage);
+                    return new GetChildrenResult(StatusCodes.Error, folder_exists.ErrorMessage);
                 }
 
                 if (folder_result == null)

@@ -49,26 +49,24 @@ namespace PriraTor.Connectors.Sftp.Service.Actions
 
                 context.LogDebugMessage(LogLevel.Info, $"Getting document by id '{node_id}'");
 
-                var temp_file_path = Path.GetTempPath();
+                var temp_folder_path = Path.GetTempPath();
 
-                var download_result = client.DownloadFile(node_id, temp_file_path, settings.DeleteOnDownload);
+                var download_result = client.DownloadFile(node_id, temp_folder_path, settings.DeleteOnDownload);
                 if (!download_result.Success)
                 {
                     return new GetContentStreamResult(StatusCodes.Error, download_result.ErrorMessage);
                 }
-                var filename = download_result.Value;
-
-                var local_filename = Path.Combine(temp_file_path, filename);
+                var local_file_path = download_result.Value;
 
                 context.LogDebugMessage(LogLevel.Info, "Downloaded file from SFTP server: " + node_id);
-                context.LogDebugMessage(LogLevel.Info, $"Opening file stream with DeleteOnClose option '{local_filename}'");
+                context.LogDebugMessage(LogLevel.Info, $"Opening file stream with DeleteOnClose option '{local_file_path}'");
 
-                var contentStream = new FileStream(local_filename, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read, 4096, FileOptions.DeleteOnClose);
+                var contentStream = new FileStream(local_file_path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read, 4096, FileOptions.DeleteOnClose);
 
                 return new GetContentStreamResult()
                 {
                     Status = StatusCodes.Success,
-                    FileName = FileSystemUtil.GenerateVersionedFilePath(filename, 0),
+                    FileName = FileSystemUtil.GenerateVersionedFilePath(local_file_path, 0),
                     ContentLength = contentStream.Length,
                     ContentStream = contentStream
                 };
