@@ -13,10 +13,8 @@ namespace PriraTor.Connectors.Sdk.Client
         Success,
         Warning,
         Error,
-        Failure,
-        Cancel,
-
-        Failed = Failure
+        Failed,
+        Cancel
     }
 
     public enum ConnectorTextBoxValidations

@@ -12,9 +12,7 @@ namespace PriraTor.Connectors.Sdk.Service
     public enum StatusCodes
     {
         Success,
-        Error,
-
-        Ok = Success
+        Error
     }
 
     public enum TextBoxValidations

@@ -37,7 +37,7 @@ namespace PriraTor.Connectors.Sftp.Client.Actions
 
                 if (!_connector.CreateClient(context, connection_settings, out client))
                 {
-                    return ActionResult.Failure;
+                    return ActionResult.Failed;
                 }
 
                 if (settings.SelectFile)
@@ -61,7 +61,7 @@ namespace PriraTor.Connectors.Sftp.Client.Actions
                             }
 
                             context.LogUserErrorMessage("Download of file from server failed - " + retValue.ErrorMessage);
-                            return ActionResult.Failure;
+                            return ActionResult.Failed;
                         }
                         return ActionResult.Cancel;
                     }
@@ -83,13 +83,13 @@ namespace PriraTor.Connectors.Sftp.Client.Actions
                 }
 
                 context.LogUserErrorMessage("Download of files from server failed");
-                return ActionResult.Failure;
+                return ActionResult.Failed;
             }
             catch (Exception ex)
             {
                 context.LogException(LogLevel.Error, ex);
                 context.LogUserErrorMessage("ImportDocument Ex: " + ex.Message);
-                return ActionResult.Failure;
+                return ActionResult.Failed;
             }
             finally
             {

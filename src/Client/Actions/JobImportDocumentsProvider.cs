@@ -38,7 +38,7 @@ namespace PriraTor.Connectors.Sftp.Client.Actions
 
                 if (!_connector.CreateClient(context, connection_settings, out client))
                 {
-                    return ActionResult.Failure;
+                    return ActionResult.Failed;
                 }
 
                 if (settings.SelectFile)
@@ -62,7 +62,7 @@ namespace PriraTor.Connectors.Sftp.Client.Actions
                             }
 
                             context.LogUserErrorMessage("Download of file from server failed - " + retValue.ErrorMessage);
-                            return ActionResult.Failure;
+                            return ActionResult.Failed;
                         }
                         return ActionResult.Cancel;
                     }
@@ -76,13 +76,13 @@ namespace PriraTor.Connectors.Sftp.Client.Actions
                 }
 
                 context.LogUserErrorMessage("Download of files from server failed");
-                return ActionResult.Failure;
+                return ActionResult.Failed;
             }
             catch (Exception ex)
             {
                 context.LogException(LogLevel.Error, ex);
                 context.LogUserErrorMessage("ImportDocuments Ex: " + ex.Message);
-                return ActionResult.Failure;
+                return ActionResult.Failed;
             }
             finally
             {

@@ -39,7 +39,7 @@ namespace PriraTor.Connectors.Sftp.Service.Actions
                                                                     ISettings upload_settings, IFieldSet current_field_set, ICustomFields custom_fields,
                                                                     CancellationToken cancellation_token)
         {
-            return new ActionResult(StatusCodes.Ok, (string)null);
+            return new ActionResult(StatusCodes.Success, (string)null);
         }
 
         public async Task<ActionResult> UploadDocumentAsync(IContext context, ISettings connection_settings,
@@ -58,7 +58,7 @@ namespace PriraTor.Connectors.Sftp.Service.Actions
 
                 // Establish sFTP connection
                 var connect_result = _connector.CreateConnection(context, connection_settings, out pc);
-                if (connect_result.Status != StatusCodes.Ok)
+                if (connect_result.Status != StatusCodes.Success)
                 {
                     context.LogDebugMessage(Core.LogLevel.Warning, "Error logging on");
                     return new ActionResult(connect_result.Status, new[] { "Error logging on" }.Concat(connect_result.Errors));
@@ -93,7 +93,7 @@ namespace PriraTor.Connectors.Sftp.Service.Actions
                     {
                         context.LogDebugMessage(Core.LogLevel.Info, "Uploading index file completed");
                     }
-                    return new ActionResult(StatusCodes.Ok);
+                    return new ActionResult(StatusCodes.Success);
                 }
 
                 return new ActionResult(StatusCodes.Error, "Document Upload failed - " + result.ErrorMessage);
@@ -194,7 +194,7 @@ namespace PriraTor.Connectors.Sftp.Service.Actions
 
                 upload_field_set.AddField(FIELD_NAME_FOLDER, "", true, FIELD_TYPES, FIELD_TYPE_STRING);
 
-                return new ActionResult(StatusCodes.Ok);
+                return new ActionResult(StatusCodes.Success);
             }
         }
     }
