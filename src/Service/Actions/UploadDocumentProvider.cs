@@ -113,7 +113,7 @@ namespace PriraTor.Connectors.Sftp.Service.Actions
         {
             internal const string FIELD_NAME_FOLDER = "Folder";
 
-            internal static readonly string[] FIELD_TYPES = { "String" };
+            internal static readonly string[] FIELD_TYPES = { FIELD_TYPE_STRING };
             internal static readonly string[] STORE_TYPES = { STORE_OPTION_BOTH, STORE_OPTION_DOCUMENT, STORE_OPTION_INDEX_FILE };
 
             private const string PARAM_ID_STORE = "Store";
